@@ -74,9 +74,8 @@ namespace AttachmentSaveExample
                     messageList.Items.Add(item);
                     foreach (var attachment in message.Attachments)
                     {
-                        // File.Copy without overwrite throws when a file of that name already
-                        // exists in the target folder.
-                        File.Copy(attachment.FullFilename, AttachmentPath(attachment.TransferFilename));
+                        // A copy from an earlier fetch is overwritten.
+                        File.Copy(attachment.FullFilename, AttachmentPath(attachment.TransferFilename), true);
                     }
                 }
             }
