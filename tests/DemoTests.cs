@@ -37,7 +37,7 @@ namespace AttachmentSaveExample.Tests
         [Fact]
         public void GetMessagesListsEveryMessageEachTime()
         {
-            var demo = ShowDemo("demo");
+            var demo = ShowDemo();
             for (var fetch = 0; fetch < 2; fetch++)
             {
                 ((Button)demo.Controls["bGetMessage"]).PerformClick();
@@ -49,7 +49,7 @@ namespace AttachmentSaveExample.Tests
         [Fact]
         public void GetMessagesRefusesMissingFieldsAndFailedLogins()
         {
-            var demo = ShowDemo("demo");
+            var demo = ShowDemo();
             demo.Controls["host"].Text = string.Empty;
             Assert.Equal("Host must be specified", ClickAnsweringMessageBox(demo));
             Assert.Equal("host", demo.ActiveControl.Name);
@@ -72,7 +72,7 @@ namespace AttachmentSaveExample.Tests
         [Fact]
         public void SelectingAMessageListsItsAttachmentCopies()
         {
-            var demo = ShowDemo("demo");
+            var demo = ShowDemo();
             ((Button)demo.Controls["bGetMessage"]).PerformClick();
             var messages = (ListView)demo.Controls["messageList"];
             messages.Items[0].Selected = true;
@@ -85,7 +85,7 @@ namespace AttachmentSaveExample.Tests
         [Fact]
         public void DoubleClickStartsTheCopy()
         {
-            var demo = ShowDemo("demo");
+            var demo = ShowDemo();
             ((Button)demo.Controls["bGetMessage"]).PerformClick();
             ((ListView)demo.Controls["messageList"]).Items[0].Selected = true;
             var attachments = (ListView)demo.Controls["attachmentList"];
@@ -102,7 +102,7 @@ namespace AttachmentSaveExample.Tests
         [Fact]
         public void PickedFolderReceivesTheCopies()
         {
-            var demo = ShowDemo("demo");
+            var demo = ShowDemo();
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             ((FolderBrowserDialog)Field(demo, "folderBrowser")).SelectedPath = folder;
             AnswerNextDialog(dialog => dialog.Controls.OfType<Button>().Single(button => button.Text == "OK").PerformClick());
@@ -117,7 +117,7 @@ namespace AttachmentSaveExample.Tests
         [Fact]
         public void ClosingLogsOut()
         {
-            var demo = ShowDemo("demo");
+            var demo = ShowDemo();
             ((Button)demo.Controls["bGetMessage"]).PerformClick();
             var client = (Pop3Client)Field(demo, "_client");
             Assert.Equal(EPop3ConnectionState.Transaction, client.ConnectionState);
@@ -125,14 +125,14 @@ namespace AttachmentSaveExample.Tests
             Assert.Equal(EPop3ConnectionState.Disconnected, client.ConnectionState);
         }
 
-        private static Demo ShowDemo(string password)
+        private static Demo ShowDemo()
         {
             var demo = new Demo();
             demo.Show();
             demo.Controls["host"].Text = "127.0.0.1";
             ((NumericUpDown)demo.Controls["port"]).Value = 1110;
             demo.Controls["login"].Text = "demo";
-            demo.Controls["password"].Text = password;
+            demo.Controls["password"].Text = "demo";
             return demo;
         }
 

@@ -46,9 +46,10 @@ namespace Email.Net.Common
             foreach (var field in unfolded.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var colon = field.IndexOf(':');
-                if (colon > 0 && !headers.ContainsKey(field.Substring(0, colon).Trim()))
+                var name = colon > 0 ? field.Substring(0, colon).Trim() : null;
+                if (name != null && !headers.ContainsKey(name))
                 {
-                    headers.Add(field.Substring(0, colon).Trim(), field.Substring(colon + 1).Trim());
+                    headers.Add(name, field.Substring(colon + 1).Trim());
                 }
             }
             var contentType = Header(headers, "Content-Type");
