@@ -47,6 +47,11 @@ namespace AttachmentSaveExample
             FillData();
             if (ValidateData()) 
             {
+                // A client still logged in from an earlier fetch logs out before it is replaced.
+                if (_client != null && _client.ConnectionState == EPop3ConnectionState.Transaction)
+                {
+                    _client.Logout();
+                }
                 // The client stores attachments in its own folder, and they are copied to
                 // _attachmentDir after the fetch.
                 _client = new Pop3Client(_host, _port, _login, _password)
@@ -93,8 +98,13 @@ namespace AttachmentSaveExample
                 foreach (var attachment in email.Attachments)
                 {
                     // Name, type and size come from the copy in the current attachment folder, so
-                    // that file must exist.
-                    var fileInfo = new FileInfo(AttachmentPath(attachment.TransferFilename));
+                    // that file must exist. A folder picked after the fetch gets its copy here.
+                    var path = AttachmentPath(attachment.TransferFilename);
+                    if (!File.Exists(path))
+                    {
+                        File.Copy(attachment.FullFilename, path);
+                    }
+                    var fileInfo = new FileInfo(path);
                     var aitem = new ListViewItem();
                     aitem.Text = fileInfo.Name;
                     aitem.SubItems.Add(fileInfo.Extension);

@@ -103,26 +103,40 @@ namespace AttachmentSaveExample.Tests
         public void PickedFolderReceivesTheCopies()
         {
             var demo = ShowDemo();
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            ((FolderBrowserDialog)Field(demo, "folderBrowser")).SelectedPath = folder;
-            AnswerNextDialog(dialog => dialog.Controls.OfType<Button>().Single(button => button.Text == "OK").PerformClick());
-            ((Button)demo.Controls["bPickPath"]).PerformClick();
+            var folder = PickNewFolder(demo);
             Assert.Equal(folder, demo.Controls["attachemtnSaveDirectory"].Text);
             ((Button)demo.Controls["bGetMessage"]).PerformClick();
             Assert.Equal(new[] { "chart.png", "notes.txt", "résumé 2026.txt" },
                 Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
+            // A folder picked after the fetch gets the copies of the message selected there.
+            PickNewFolder(demo);
+            ((ListView)demo.Controls["messageList"]).Items[0].Selected = true;
+            Assert.Equal(new[] { "chart.png|.png|69", "notes.txt|.txt|108" }, Rows(demo, "attachmentList"));
             demo.Close();
         }
 
         [Fact]
         public void ClosingLogsOut()
         {
-            var demo = ShowDemo();
-            ((Button)demo.Controls["bGetMessage"]).PerformClick();
-            var client = (Pop3Client)Field(demo, "_client");
-            Assert.Equal(EPop3ConnectionState.Transaction, client.ConnectionState);
-            demo.Close();
-            Assert.Equal(EPop3ConnectionState.Disconnected, client.ConnectionState);
+            foreach (var dropped in new[] { false, true })
+            {
+                var demo = ShowDemo();
+                ((Button)demo.Controls["bGetMessage"]).PerformClick();
+                var client = (Pop3Client)Field(demo, "_client");
+                Assert.Equal(EPop3ConnectionState.Transaction, client.ConnectionState);
+                if (dropped)
+                {
+                    // Killing the server's session process closes it without a reply, as an idle
+                    // timeout may.
+                    foreach (var session in Process.GetProcessesByName("pop3"))
+                    {
+                        session.Kill();
+                        session.WaitForExit();
+                    }
+                }
+                demo.Close();
+                Assert.Equal(EPop3ConnectionState.Disconnected, client.ConnectionState);
+            }
         }
 
         private static Demo ShowDemo()
@@ -134,6 +148,18 @@ namespace AttachmentSaveExample.Tests
             demo.Controls["login"].Text = "demo";
             demo.Controls["password"].Text = "demo";
             return demo;
+        }
+
+        /// <summary>
+        /// Picks a new empty folder through the "..." button's dialog and returns its path.
+        /// </summary>
+        private static string PickNewFolder(Demo demo)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            ((FolderBrowserDialog)Field(demo, "folderBrowser")).SelectedPath = folder;
+            AnswerNextDialog(dialog => dialog.Controls.OfType<Button>().Single(button => button.Text == "OK").PerformClick());
+            ((Button)demo.Controls["bPickPath"]).PerformClick();
+            return folder;
         }
 
         private static object Field(Demo demo, string name)

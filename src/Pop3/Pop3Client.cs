@@ -98,7 +98,15 @@ namespace Email.Net.Pop3
 
         public void Logout()
         {
-            SendCommand("QUIT");
+            try
+            {
+                SendCommand("QUIT");
+            }
+            catch (IOException)
+            {
+                // RFC 1939 lets a server close an idle session without a reply, and then there is
+                // nothing left to log out of.
+            }
             Close();
         }
 
